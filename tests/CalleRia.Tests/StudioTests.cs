@@ -145,11 +145,13 @@ namespace CalleRia.Tests {
                 string about = null;
                 s.Answer(() => s.Menu("CalleRia", "About CalleRia"), box => { about = Studio.Message(box); Studio.Press(box, "OK"); });
                 Assert.StartsWith("Version 1.1", about);
-                // Minimizing takes a window manager.
+                // Minimizing takes a window manager; Hide is asked again until it has started.
                 using (Process wm = Process.Start("openbox", "--sm-disable")) {
-                    s.Wait(1000);
-                    s.Menu("CalleRia", "Hide CalleRia");
-                    s.Until(() => s.Form.WindowState == FormWindowState.Minimized, "the window minimized");
+                    s.Until(() => {
+                        s.Menu("CalleRia", "Hide CalleRia");
+                        s.Wait(200);
+                        return s.Form.WindowState == FormWindowState.Minimized;
+                    }, "the window minimized");
                     wm.Kill();
                 }
                 s.Menu("CalleRia", "Quit CalleRia");
