@@ -178,8 +178,7 @@ namespace Microsoft.Web.WebView2.Core {
         void Show(string html) {
             document = html;
             host.Render(html, new Uri(source));
-            Match title = Regex.Match(html, @"<title>([\s\S]*?)</title>", RegexOptions.IgnoreCase);
-            if (title.Success) DocumentTitleChanged?.Invoke(this, null);
+            if (Regex.IsMatch(html, @"<title>[\s\S]*?</title>", RegexOptions.IgnoreCase)) DocumentTitleChanged?.Invoke(this, null);
             Completed(true, CoreWebView2WebErrorStatus.Unknown);
         }
 

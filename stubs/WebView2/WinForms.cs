@@ -49,8 +49,8 @@ namespace Microsoft.Web.WebView2.WinForms {
                     Add(new Button { Text = text, AutoSize = true }, (s, e) => Run(at, Attribute(attributes, "onclick")));
                 } else if (tag == "input" || tag == "textarea") {
                     Add(new TextBox { Text = tag == "input" ? Attribute(attributes, "value") : text, Multiline = tag == "textarea", Width = 320 }, null);
-                } else if (!m.Value.StartsWith("<") && Plain(m.Value) != "") {
-                    AddLine(Plain(m.Value));
+                } else if (!m.Value.StartsWith("<") && (text = Plain(m.Value)) != "") {
+                    AddLine(text);
                 }
             }
         }
@@ -81,11 +81,11 @@ namespace Microsoft.Web.WebView2.WinForms {
         void Run(Uri at, string script) {
             Match m = Regex.Match(script ?? "", @"^\s*(location\.href\s*=|alert|confirm|prompt)\s*\(?\s*'([^']*)'(?:\s*,\s*'([^']*)')?");
             if (!m.Success) return;
-            switch (m.Groups[1].Value) {
-                case "alert":   CoreWebView2.OpenDialog(CoreWebView2ScriptDialogKind.Alert, m.Groups[2].Value, null); break;
-                case "confirm": CoreWebView2.OpenDialog(CoreWebView2ScriptDialogKind.Confirm, m.Groups[2].Value, null); break;
-                case "prompt":  CoreWebView2.OpenDialog(CoreWebView2ScriptDialogKind.Prompt, m.Groups[2].Value, m.Groups[3].Value); break;
-                default:        CoreWebView2.Navigate(new Uri(at, m.Groups[2].Value).AbsoluteUri); break;
+            if (m.Groups[1].Value.StartsWith("location")) {
+                CoreWebView2.Navigate(new Uri(at, m.Groups[2].Value).AbsoluteUri);
+            } else {
+                var kind = (CoreWebView2ScriptDialogKind)Enum.Parse(typeof(CoreWebView2ScriptDialogKind), m.Groups[1].Value, true);
+                CoreWebView2.OpenDialog(kind, m.Groups[2].Value, m.Groups[3].Value);
             }
         }
 
