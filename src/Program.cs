@@ -127,7 +127,7 @@ namespace CalleRia {
     sealed class StudioForm : Form {
         readonly WebView2 web;
         /// <summary>
-        /// Set when the offline page is loaded and cleared by any navigation that IsOurs accepts;
+        /// Set when the offline page is loaded and cleared by any navigation to the home host;
         /// while it is set, Reload and Ctrl+R navigate to HomeUrl instead of reloading.
         /// </summary>
         bool showingOffline;
@@ -312,9 +312,9 @@ namespace CalleRia {
             if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out target)) return;
 
             if (IsOurs(target)) {
-                // Any navigation IsOurs accepts clears the offline flag, including the Try again
-                // button's jump to HomeUrl.
-                showingOffline = false;
+                // A navigation to the home host clears the offline flag, including the Try again
+                // button's jump to HomeUrl; the offline page's own data: load has no host and keeps it.
+                if (target.Host.Length > 0) showingOffline = false;
                 return;
             }
             // Anything not going to the home host stays out of the app: web and mail links open

@@ -161,7 +161,11 @@ namespace Microsoft.Web.WebView2.Core {
             })));
         }
 
-        public void NavigateToString(string htmlContent) { Show(htmlContent); }
+        // As in the runtime, the string loads as a data: URI that raises NavigationStarting and
+        // that Reload loads again.
+        public void NavigateToString(string htmlContent) {
+            Navigate("data:text/html;charset=utf-8;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(htmlContent)));
+        }
 
         public void Reload() { Navigate(source); }
 
@@ -236,6 +240,8 @@ namespace Microsoft.Web.WebView2.Core {
         }
 
         static byte[] Fetch(Uri uri, string agent) {
+            string text = uri.OriginalString;
+            if (uri.Scheme == "data") return Convert.FromBase64String(text.Substring(text.IndexOf(',') + 1));
             string[] map = (Environment.GetEnvironmentVariable("WEBVIEW2_STANDIN_HOSTS") ?? "").Split(new[] { '=' }, 2);
             if (map.Length == 2 && string.Equals(map[0], uri.Host, StringComparison.OrdinalIgnoreCase))
                 return File.ReadAllBytes(Path.Combine(map[1], Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
