@@ -27,7 +27,7 @@ namespace CalleRia {
         /// </summary>
         readonly long startedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
-        // Serialises everything that touches the pipe. Run() on the timer thread, Dispose() on the
+        // Serialises everything that touches the pipe. Tick() on the timer thread, Dispose() on the
         // form's, so every touch of pipe/timer/disposed has to hold this first.
         readonly object gate = new object();
 
